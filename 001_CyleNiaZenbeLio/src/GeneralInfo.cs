@@ -8,6 +8,7 @@ using CyleNia.XML;
 namespace CyleNia.ZenbeLio
 {
     public delegate void GeneralInfoReceived(GeneralInfo sender);
+    public enum AlertColorType { Unknown, Bullish, Bearish, Neutral };
     /// <summary>
     /// This class keeps track of global information about what is supported by the server.  This class works by
     /// * Ask the server for information.

@@ -8,6 +8,16 @@ using CyleNia.ZenbeLio.Configuration;
 namespace CyleNia.ZenbeLio
 {
     /// <summary>
+    /// One bar of a histogram:  how many rows are below this value, and how many are not above it.
+    /// </summary>
+    public struct HistogramSelection
+    {
+        public double value;
+        public int cumulativeLessCount;
+        public int cumulativeMoreCount;
+    }
+
+    /// <summary>
     /// A function to generate a histogram for us.
     /// 
     /// If the user is asking for a histogram of RelativeVolume, then the server needs to know that.

@@ -7,6 +7,8 @@ using CyleNia.ServerConnection;
 
 namespace CyleNia.ZenbeLio
 {
+    public delegate void CachedImageAvailable();
+
     /// <summary>
     /// Manage the system of loading alert icons.
     /// 

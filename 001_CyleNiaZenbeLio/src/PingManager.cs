@@ -4,6 +4,8 @@ using System.Diagnostics;
 using CyleNia.ServerConnection;
 
 namespace CyleNia.ZenbeLio {
+    public delegate void PingUpdate(TimeSpan latency);
+
     /// <summary>
     /// Check the connection with the server.  The timing works like this.
     /// Every five seconds we send a ping to the server.
@@ -91,7 +93,7 @@ namespace CyleNia.ZenbeLio {
         /// The new connection is passed into the method.
         /// </summary>
         private void OnConnect(ConnectionLifeCycle sender, TalkWithServer serverConnection) {
-            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Working) {
+            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Full) {
                 return; // Not started yet or shutting down
             }
             // Pings go on the newest connection, and the cut-off time restarts so a fresh
@@ -108,7 +110,7 @@ namespace CyleNia.ZenbeLio {
         /// Otherwise we send a new ping when one is due.
         /// </summary>
         private void OnTimer(ConnectionLifeCycle sender) {
-            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Working) {
+            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Full) {
                 return; // Not started yet or shutting down
             }
             DateTime now = DateTime.Now;

@@ -9,6 +9,11 @@ using System.Web;
 
 namespace CyleNia.ZenbeLio.Configuration {
     /// <summary>
+    /// Which symbols a strategy looks at.
+    /// </summary>
+    public enum SymbolListDisposition { All, OnlyThese, ExcludeThese, SingleSymbol };
+
+    /// <summary>
     /// This is a configuration that has already been serialized.  In other words, a configuration
     /// that you would give to server.pl (or ultimately to the scanner).  We still want to retain
     /// the pieces of the original configuration, for informative purposes and so that we can modify
