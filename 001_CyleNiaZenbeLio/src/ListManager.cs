@@ -236,7 +236,8 @@ namespace CyleNia.ZenbeLio {
                         // _recentError blocks all sends until OnTimer clears it.
                         _heldRequests = ListDelta.Join(_heldRequests, _sentRequests); _sentRequests = null;
                     } else {
-                        if (null != _onOnListReturned) {
+                        // Only the answer to a request that asked for the list carries its symbols.
+                        if (null != _onOnListReturned && _sentRequests.ListRequested) {
                             // The callback is taken out under the lock and run after it, so its
                             // code runs without holding the shared lock.
                             onOnListReturned = _onOnListReturned;

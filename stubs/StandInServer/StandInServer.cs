@@ -418,7 +418,7 @@ namespace CyleNia.StandIn
 
         private static IEnumerable<string> Symbols(string text)
         {
-            return text.Split('\n').Select(s => s.Trim()).Where(s => "" != s);
+            return text.Split('\n').Where(s => "" != s.Trim());
         }
 
         /// <summary>

@@ -41,28 +41,12 @@ namespace CyleNia.Tests
             }
         }
 
-        /// <summary>
-        /// Opens the connection only when the test says so.
-        /// </summary>
-        private class GatedFactory : IConnectionFactory
-        {
-            public readonly ManualResetEvent Gate = new ManualResetEvent(false);
-            public int Port;
-
-            public Stream Connect()
-            {
-                Gate.WaitOne();
-                return new TcpConnectionFactory("127.0.0.1", Port).Connect();
-            }
-        }
-
         [Fact]
         public void RequestsMadeBeforeTheConnectionOpensAreSentInOrder()
         {
             GatedFactory factory = new GatedFactory();
             using (Session session = new Session(factory))
             {
-                factory.Port = session.Server.Port;
                 ConcurrentQueue<string> answered = new ConcurrentQueue<string>();
                 foreach (string command in new[] { "general_info", "get_list_of_lists", "edit_config" })
                 {
