@@ -122,16 +122,15 @@ namespace CyleNia.ZenbeLio
             AtCloseDays = me.Property("AT_CLOSE_DAYS", 1);
             DaysOfTest = me.Property("DAYS_OF_TEST", 1);
             SkipDays = me.Property("SKIP_DAYS", 1);
-            // When PROFIT_TARGET or STOP_LOSS is absent, the default 0 is stored rather than null,
-            // so "none" from Save comes back as 0.
-            ProfitTarget = me.Property("PROFIT_TARGET", 0);
-            StopLoss = me.Property("STOP_LOSS", 0);
+            // Save leaves out a PROFIT_TARGET or STOP_LOSS of none, so an absent one is null.
+            ProfitTarget = null == me.Property("PROFIT_TARGET", null) ? (double?)null : me.Property("PROFIT_TARGET", 0.0);
+            StopLoss = null == me.Property("STOP_LOSS", null) ? (double?)null : me.Property("STOP_LOSS", 0.0);
             StopLossWiggle = me.Property("STOP_LOSS_WIGGLE", false);
             // Absent conditions come back as "" rather than null, so code that treats null as
             // "none" must also handle "".
             EntryCondition = me.Property("ENTRY_CONDITION", "");
             ExitConditionType = me.PropertyEnum("EXIT_CONDITION_TYPE", ExitConditionType.None);
-            ExitConditionTrailingStop = me.Property("EXIT_CONDITION_TRAILING_STOP", 1);
+            ExitConditionTrailingStop = me.Property("EXIT_CONDITION_TRAILING_STOP", 1.0);
             ExitConditionAlert = me.Property("EXIT_CONDITION_ALERT", "");
             Location = me.PropertyEnum("LOCATION", SelectedLocation.US);
             RequestCsvFile = me.Property("REQUEST_CSV_FILE", true);
