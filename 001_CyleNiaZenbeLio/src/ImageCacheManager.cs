@@ -197,7 +197,7 @@ namespace CyleNia.ZenbeLio
                         MemoryStream memoryStream = new MemoryStream(body);
                         // A body that is not a valid image leaves Bitmap null but still marks the
                         // icon Ready, so it is never requested again.
-                        Bitmap = new Bitmap(memoryStream);
+                        Bitmap = (Bitmap)Image.FromStream(memoryStream);
                     } catch { }
                     _imageCacheManager.ReportSoon();
                     _imageCacheManager.CheckForWork();
