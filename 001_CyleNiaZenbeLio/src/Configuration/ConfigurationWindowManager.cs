@@ -39,36 +39,11 @@ namespace CyleNia.ZenbeLio.Configuration {
             if (null == root) {
                 return;
             }
-            Dictionary<string, Alert> alerts = new Dictionary<string, Alert>();
-            foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, "ALERTS"))) {
-                Alert alert = new Alert(node);
-                alerts[alert.InternalCode] = alert;
-            }
-            Dictionary<string, Filter> filters = new Dictionary<string, Filter>();
-            foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, "FILTERS"))) {
-                Filter filter = new Filter(node);
-                filters[filter.InternalCode] = filter;
-            }
-            Dictionary<string, Exchange> exchanges = new Dictionary<string, Exchange>();
-            foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, "EXCHANGES"))) {
-                Exchange exchange = new Exchange(node);
-                exchanges[exchange.InternalCode] = exchange;
-            }
-            Dictionary<string, SymbolList> symbolLists = new Dictionary<string, SymbolList>();
-            foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, "SYMBOL_LISTS"))) {
-                SymbolList symbolList = new SymbolList(node);
-                symbolLists[symbolList.InternalCode] = symbolList;
-            }
-            Dictionary<string, DisplayOnlyField> displayOnlyFields = new Dictionary<string, DisplayOnlyField>();
-            foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, "DISPLAY_ONLY"))) {
-                DisplayOnlyField displayOnlyField = new DisplayOnlyField(node);
-                displayOnlyFields[displayOnlyField.InternalCode] = displayOnlyField;
-            }
-            _alerts = alerts;
-            _filters = filters;
-            _exchanges = exchanges;
-            _symbolLists = symbolLists;
-            _displayOnlyFields = displayOnlyFields;
+            _alerts = Table(root, "ALERTS", node => new Alert(node), alert => alert.InternalCode);
+            _filters = Table(root, "FILTERS", node => new Filter(node), filter => filter.InternalCode);
+            _exchanges = Table(root, "EXCHANGES", node => new Exchange(node), exchange => exchange.InternalCode);
+            _symbolLists = Table(root, "SYMBOL_LISTS", node => new SymbolList(node), symbolList => symbolList.InternalCode);
+            _displayOnlyFields = Table(root, "DISPLAY_ONLY", node => new DisplayOnlyField(node), field => field.InternalCode);
             // The strategies are read last, since they look up the tables above.
             List<PrepairedStrategy> prepairedStrategies = new List<PrepairedStrategy>();
             foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, "STRATEGIES"))) {
@@ -86,6 +61,18 @@ namespace CyleNia.ZenbeLio.Configuration {
                 } catch {
                 }
             }
+        }
+
+        /// <summary>
+        /// One table of the reply, by internal code.
+        /// </summary>
+        private static Dictionary<string, T> Table<T>(XmlNode root, string name, Func<XmlNode, T> create, Func<T, string> internalCode) {
+            Dictionary<string, T> result = new Dictionary<string, T>();
+            foreach (XmlNode node in XmlHelper.Enum(XmlHelper.Node(root, name))) {
+                T item = create(node);
+                result[internalCode(item)] = item;
+            }
+            return result;
         }
 
         private static T Find<T>(Dictionary<string, T> table, string internalCode) where T : class {
