@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
@@ -110,6 +112,30 @@ namespace CyleNia.Tests
                 Assert.True(latency.Value > TimeSpan.Zero);
                 Assert.StartsWith("Working:", working);
             }
+        }
+
+        /// <summary>
+        /// A server that takes the connection and never answers:  twenty seconds later the pings'
+        /// cut-off resets the connection and a new one is made.
+        /// </summary>
+        [Fact]
+        public void TwentySecondsWithoutAPingAnswerResetsTheConnection()
+        {
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            int accepted = 0;
+            silent.BeginAcceptTcpClient(result => { silent.EndAcceptTcpClient(result); accepted++;
+                silent.BeginAcceptTcpClient(second => accepted++, null); }, null);
+            using (ConnectionMaster master = new ConnectionMaster(new TcpConnectionFactory("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port)))
+            {
+                bool reset = false;
+                master.ConnectionBase.ConnectionStatusUpdate += (source, args) => reset |= args.isServerDisconnect;
+                Session.WaitFor(() => 1 == accepted);
+                Stopwatch stopwatch = Stopwatch.StartNew();
+                Session.WaitFor(() => reset && 2 == accepted, 30);
+                Assert.InRange(stopwatch.Elapsed.TotalSeconds, 15, 25);
+            }
+            silent.Stop();
         }
 
         [Fact]
