@@ -82,9 +82,9 @@ namespace CyleNia.ZenbeLio
                 // Null targets are left out of the XML entirely instead of being written as an
                 // empty value.
                 if (ProfitTarget != null)
-                    me.SetProperty("PROFIT_TARGET", ProfitTarget);
+                    me.SetProperty("PROFIT_TARGET", ProfitTarget.Value);
                 if (StopLoss != null)
-                    me.SetProperty("STOP_LOSS", StopLoss);
+                    me.SetProperty("STOP_LOSS", StopLoss.Value);
                 me.SetProperty("STOP_LOSS_WIGGLE", StopLossWiggle);
                 // EntryCondition and ExitConditionAlert are written even when null, unlike
                 // ProfitTarget and StopLoss.

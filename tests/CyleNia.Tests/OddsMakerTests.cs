@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Xml;
@@ -108,9 +109,10 @@ namespace CyleNia.Tests
         }
 
         [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void SavedSettingsLoadBackEqual(bool withTargets)
+        [InlineData(true, "")]
+        [InlineData(false, "")]
+        [InlineData(true, "de-DE")]
+        public void SavedSettingsLoadBackEqual(bool withTargets, string cultureName)
         {
             OddsMakerRequest saved = new OddsMakerRequest();
             saved.SuccessDirectionUp = false;
@@ -137,10 +139,18 @@ namespace CyleNia.Tests
             saved.ColumnConfig = OddsMakerColumnConfiguration.Strategy;
             XmlDocument document = new XmlDocument();
             document.LoadXml("<SETTINGS/>");
-            saved.Save(document.DocumentElement);
-
             OddsMakerRequest loaded = new OddsMakerRequest();
-            loaded.Load(document.DocumentElement);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(cultureName);
+            try
+            {
+                saved.Save(document.DocumentElement);
+                loaded.Load(document.DocumentElement);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             foreach (System.Reflection.PropertyInfo property in typeof(OddsMakerRequest).GetProperties().Where(p => "XmlMode" != p.Name))
             {
                 Assert.Equal(property.GetValue(saved), property.GetValue(loaded));
