@@ -124,7 +124,8 @@ namespace CyleNia.Tests
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             int accepted = 0;
-            silent.BeginAcceptTcpClient(result => { silent.EndAcceptTcpClient(result); accepted++;
+            TcpClient client = null;
+            silent.BeginAcceptTcpClient(result => { client = silent.EndAcceptTcpClient(result); accepted++;
                 silent.BeginAcceptTcpClient(second => accepted++, null); }, null);
             using (ConnectionMaster master = new ConnectionMaster(new TcpConnectionFactory("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port)))
             {
@@ -135,6 +136,7 @@ namespace CyleNia.Tests
                 Session.WaitFor(() => reset && 2 == accepted, 30);
                 Assert.InRange(stopwatch.Elapsed.TotalSeconds, 15, 25);
             }
+            client.Close();
             silent.Stop();
         }
 
