@@ -51,10 +51,12 @@ namespace CyleNia.Extensions
         }
         
         /// <summary>
-        /// Holds only the most recent caught exception; earlier ones are overwritten and nothing
-        /// reports it.
+        /// Every exception caught while loading, in order, so the host can tell which extensions
+        /// failed and why.
         /// </summary>
-        Exception _unexpectedFailure;
+        List<Exception> _unexpectedFailures = new List<Exception>();
+
+        public IList<Exception> UnexpectedFailures { get { return _unexpectedFailures; } }
 
         readonly object[] _args;
 
@@ -77,11 +79,12 @@ namespace CyleNia.Extensions
             _args[0] = mainProgram;
             // Only files matching FileFilter in the entry assembly's directory are scanned, so
             // add-ons must sit beside the program.
-            LoadFromDirectory(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
+            string directoryName = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            LoadFromDirectory(directoryName);
 
-            // This path is resolved against the current working directory; if the file is absent
-            // the failure is only recorded.
-            LoadFromFile(Path.GetFullPath(@"..\..\..\TIProDevExtension\bin\Debug\TIProDevExtension.dll"));
+            // This path is resolved against the entry assembly's directory, not the current working
+            // directory; if the file is absent the failure is only recorded.
+            LoadFromFile(Path.GetFullPath(Path.Combine(directoryName, @"..\..\..\TIProDevExtension\bin\Debug\TIProDevExtension.dll")));
         }
 
         void LoadFromDirectory(string directoryName)
@@ -93,7 +96,7 @@ namespace CyleNia.Extensions
             }
             catch (Exception e)
             {
-                _unexpectedFailure = e;
+                _unexpectedFailures.Add(e);
             }
         }
 
@@ -102,11 +105,22 @@ namespace CyleNia.Extensions
             try
             {
                 Assembly a = Assembly.LoadFile(extensionFileName);
-                foreach (Type t in a.GetTypes())
+                Type[] types;
+                try
                 {
-                    // GetMethod matches only a public method with this name and throws on
-                    // overloads; the throw ends loading of the rest of this file.
-                    MethodInfo mi = t.GetMethod(_extensionMethodName);
+                    types = a.GetTypes();
+                }
+                catch (ReflectionTypeLoadException e)
+                {
+                    // The types that did load are still searched; the others are null.
+                    _unexpectedFailures.Add(e);
+                    types = e.Types;
+                }
+                foreach (Type t in types)
+                {
+                    // GetMethod matches only a public method with this name that takes one
+                    // IMainProgram, so overloads with other parameters are passed over.
+                    MethodInfo mi = null == t ? null : t.GetMethod(_extensionMethodName, new Type[] { typeof(IMainProgram) });
                     if (mi != null)
                     {
                         try
@@ -120,14 +134,14 @@ namespace CyleNia.Extensions
                         }
                         catch (Exception e)
                         {
-                            _unexpectedFailure = e;
+                            _unexpectedFailures.Add(e);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                _unexpectedFailure = e;
+                _unexpectedFailures.Add(e);
             }
         }
     }

@@ -168,7 +168,10 @@ namespace CyleNia.Tests
         }
 
         /// <summary>
-        /// ExtensionHelper looks beside the entry program, so this runs the example program.
+        /// ExtensionHelper looks beside the entry program, so this runs the example program.  It
+        /// runs in a folder that holds the extension again under the development path, which is
+        /// looked for beside the program and not in the working directory, so the extension loads
+        /// once.
         /// </summary>
         [Fact]
         public void TheExampleLoadsTheSampleExtensionIntoItsToolsMenu()
@@ -180,9 +183,14 @@ namespace CyleNia.Tests
             }
             string configuration = AppDomain.CurrentDomain.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
             string example = Path.Combine(folder, "example", "Example", "bin", configuration, "net48", "Example.exe");
+            string workingDirectory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(workingDirectory);
+            File.Copy(Path.Combine(Path.GetDirectoryName(example), "SampleExtension.DLL"),
+                Path.Combine(workingDirectory, @"..\..\..\TIProDevExtension\bin\Debug\TIProDevExtension.dll"));
             using (Session session = new Session())
             {
                 ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + example + "\" 127.0.0.1 " + session.Server.Port + " 1");
+                start.WorkingDirectory = workingDirectory;
                 start.UseShellExecute = false;
                 start.RedirectStandardOutput = true;
                 using (Process process = Process.Start(start))
@@ -190,9 +198,11 @@ namespace CyleNia.Tests
                     string output = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                     Assert.Contains("Tools menu:\n  Last ping\nLast ping: ", output.Replace("\r", ""));
+                    Assert.Single(output.Split('\n'), line => "  Last ping" == line.TrimEnd('\r'));
                     Assert.Contains("Alert NLP: New low (Bearish)", output);
                 }
             }
+            Directory.Delete(workingDirectory, true);
         }
     }
 }
