@@ -234,10 +234,9 @@ namespace CyleNia.ZenbeLio
             {
                 lock (_manager._mutex)
                 {
-                    // A reply is dropped only when it came from an earlier connection and this
-                    // history is no longer Working. If either condition fails, the reply still
-                    // updates Config, WindowName and Columns.
-                    if (session != _manager._serverConnection && HistoryDisposition != HistoryDisposition.Working)
+                    // A reply is dropped when it came from an earlier connection or this history is
+                    // no longer Working. Only a current reply updates Config, WindowName and Columns.
+                    if (session != _manager._serverConnection || HistoryDisposition != HistoryDisposition.Working)
                     {
                         // We already shut down session, so this response is pointless.
                         return;
@@ -410,9 +409,12 @@ namespace CyleNia.ZenbeLio
                         lock (_manager._mutex)
                         {
                             // An empty _startId gives Done. Otherwise the state is MoreAvailable,
-                            // and a later Start resumes from _startId. Removing the entry here
-                            // means further streamed data for this id is dropped.
-                            var newState = "" == _startId
+                            // and a later Start resumes from _startId. A history stopped meanwhile
+                            // keeps its state. Removing the entry here means further streamed data
+                            // for this id is dropped.
+                            var newState = HistoryDisposition.Working != HistoryDisposition
+                                ? HistoryDisposition
+                                : "" == _startId
                                 ? HistoryDisposition.Done
                                 : HistoryDisposition.MoreAvailable;
                             change = HistoryDisposition != newState;

@@ -98,6 +98,7 @@ namespace CyleNia.ZenbeLio {
             public void SendRequestNow() {
                 lock (_mutex) {
                     ArrayList requestAsList = new ArrayList();
+                    ListDelta rest = null;
                     requestAsList.Add("id"); requestAsList.Add(_id);
                     requestAsList.Add("name"); requestAsList.Add(_name);
                     // Deleting the list overrides every other field, including a pending list
@@ -111,11 +112,20 @@ namespace CyleNia.ZenbeLio {
                         if (_heldRequests.ToAdd.Count > 0) {
                             requestAsList.Add("add");
                             string fixed16 = Join(_heldRequests.ToAdd);
-                            // The add list is cut at 20000 characters, which can split the last
-                            // symbol and drop the rest; those symbols stay out of _sentRequests.
+                            // The add list is cut at 20000 characters, after the last whole symbol.
+                            // The symbols past the cut, and any list request, are held for the
+                            // next request, so they stay out of _sentRequests.
                             int max = 20000;
                             if (fixed16.Length > max) {
-                                fixed16 = fixed16.Substring(0, max);
+                                fixed16 = fixed16.Substring(0, fixed16.LastIndexOf('\n', max - 1) + 1);
+                                rest = new ListDelta();
+                                rest.ToAdd.UnionWith(_heldRequests.ToAdd);
+                                rest.ToAdd.ExceptWith(fixed16.Split('\n'));
+                                _heldRequests.ToAdd.ExceptWith(rest.ToAdd);
+                                if (_heldRequests.ListRequested) {
+                                    rest.RequestFromServer();
+                                    _heldRequests.ListRequested = false;
+                                }
                             }
                             requestAsList.Add(fixed16);
                         }
@@ -129,7 +139,7 @@ namespace CyleNia.ZenbeLio {
                     requestAsList.Add("command"); requestAsList.Add("update_list");
                     // Kept in _sentRequests so a failed response can merge it back with later
                     // changes and resend both.
-                    _sentRequests = _heldRequests; _heldRequests = null;
+                    _sentRequests = _heldRequests; _heldRequests = rest;
                     TalkWithServer serverConnection = _listManager._connectionLifeCycle.GetServerConnection(true);
                     serverConnection.SendMessage(TalkWithServer.CreateMessageFromArray(requestAsList.ToArray()), Response, false, null);
                 }
@@ -222,7 +232,7 @@ namespace CyleNia.ZenbeLio {
                 public OldDisposition OldDisposition { get { return _oldDisposition; } }
                 public HashSet<string> ToAdd { get { return _toAdd; } }
                 public HashSet<string> ToDelete { get { return _toDelete; } }
-                public bool ListRequested { get { return _listRequested; } }
+                public bool ListRequested { get { return _listRequested; } set { _listRequested = value; } }
             }
 
             private void Response(byte[] body, object unused) {
@@ -419,8 +429,8 @@ namespace CyleNia.ZenbeLio {
         #region Delete All Lists
 
         /// <summary>
-        /// _sentDeleteAll is never set true here, so it never blocks CheckForWorkImpl; _recentError
-        /// stops all list traffic until the next timer tick.
+        /// _sentDeleteAll holds back every list update while delete_all_lists is in flight;
+        /// _recentError stops all list traffic until the next timer tick.
         /// </summary>
         private bool _needToSendDeleteAll = false, _sentDeleteAll = false, _recentError = false;
 
@@ -431,6 +441,7 @@ namespace CyleNia.ZenbeLio {
             // Cleared before sending; the response sets it again on failure so the message is
             // retried.
             _needToSendDeleteAll = false;
+            _sentDeleteAll = true;
             TalkWithServer serverConnection = _connectionLifeCycle.GetServerConnection(true);
             serverConnection.SendMessage(TalkWithServer.CreateMessage("command", "delete_all_lists"), DeleteAllResponse, false, null);
         }
@@ -503,10 +514,10 @@ namespace CyleNia.ZenbeLio {
                             list.Name = XmlHelper.Property(xmlNode, "NAME", "");
                             lists.Add(list);
                         }
-                        ok = true;
-                        // ok is set first, so an exception from the callback itself also leads to
-                        // a resend and a second callback.
+                        // ok is set after the callback, so an exception from the callback itself
+                        // also leads to a resend and a second callback.
                         _callback(lists);
+                        ok = true;
                     }
                 } catch { }
                 if (!ok) {

@@ -320,9 +320,9 @@ namespace CyleNia.ZenbeLio
             {
                 lock ( _manager._mutex )
                 {
-                    // A reply is dropped only if it came from an older connection and this request
-                    // is no longer Working. A working request still accepts it.
-                    if ( _manager._serverConnection != session && OddsMakerDisposition != OddsMakerDisposition.Working )
+                    // A reply is dropped if it came from an older connection or this request is no
+                    // longer Working.
+                    if ( _manager._serverConnection != session || OddsMakerDisposition != OddsMakerDisposition.Working )
                     {
                         //This is left over from a previous connection / session.  Ignore it.
                         return;
@@ -448,8 +448,8 @@ namespace CyleNia.ZenbeLio
                         lock (_manager._mutex)
                         {
                             // Removal from _windows happens in every case. The event fires only if
-                            // the request was started.
-                            wereRunning = (OddsMakerDisposition != OddsMakerDisposition.NotStarted);
+                            // the request was still running, so a stopped one is not reported twice.
+                            wereRunning = (OddsMakerDisposition == OddsMakerDisposition.Working);
                             OddsMakerDisposition = OddsMakerDisposition.Done;
                             _manager._windows.Remove(_id);
                         }

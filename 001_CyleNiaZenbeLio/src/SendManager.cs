@@ -21,9 +21,9 @@ namespace CyleNia.ZenbeLio
 
         /// <summary>
         /// This runs on the timer thread about twice a second. Clearing _recentlyCreated lets the
-        /// next SendMessage ask for a new connection again. The queue is swapped under the lock but
-        /// sent outside it, so no send holds _mutex. Queued requests go out in the order they were
-        /// added.
+        /// next SendMessage ask for a new connection again. The queue is swapped and sent under the
+        /// lock, so a SendMessage on another thread waits and cannot overtake it. Queued requests go
+        /// out in the order they were added.
         /// </summary>
         void _connectionLifeCycle_OnTimer(ConnectionLifeCycle sender)
         {
@@ -36,15 +36,15 @@ namespace CyleNia.ZenbeLio
                     pendingRequests = _pendingRequests;
                     _pendingRequests = new List<Request>();
                 }
-            }
-            if (null != pendingRequests)
-            {
-                // Passing true means a new connection is created if none is usable, so the queued
-                // requests always have somewhere to go.
-                var connection = _connectionLifeCycle.GetServerConnection(true);
-                foreach(var r in pendingRequests)
+                if (null != pendingRequests)
                 {
-                    connection.SendMessage(r.Message, r.Response, r.Streaming, r.ClientId);
+                    // Passing true means a new connection is created if none is usable, so the queued
+                    // requests always have somewhere to go.
+                    var connection = _connectionLifeCycle.GetServerConnection(true);
+                    foreach(var r in pendingRequests)
+                    {
+                        connection.SendMessage(r.Message, r.Response, r.Streaming, r.ClientId);
+                    }
                 }
             }
         }

@@ -58,6 +58,23 @@ namespace CyleNia.Tests
         }
 
         /// <summary>
+        /// A set too long for one message goes out whole symbols at a time; the list request made
+        /// with it waits for the last part.
+        /// </summary>
+        [Fact]
+        public void SymbolsPastTheLengthOfOneMessageAreSentNext()
+        {
+            using (Session session = new Session())
+            {
+                ListManager.List list = session.Master.ListManager.Find(9);
+                list.AddSymbol("X");
+                HashSet<string> symbols = new HashSet<string>(Enumerable.Range(0, 3000).Select(i => "S" + i.ToString("D5")));
+                list.SetAllSymbols(symbols);
+                Assert.True(symbols.SetEquals(ReadBack(list)));
+            }
+        }
+
+        /// <summary>
         /// The first change to each list waits in flight for the connection; the changes made
         /// meanwhile are merged and sent after its answer.
         /// </summary>

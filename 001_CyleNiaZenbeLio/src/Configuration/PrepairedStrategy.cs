@@ -123,8 +123,8 @@ namespace CyleNia.ZenbeLio.Configuration {
                 case SymbolListDisposition.SingleSymbol:
                     result.Append("&EntireUniverse=3");
                     result.Append("&SingleSymbol=");
-                    // SingleSymbol is appended without URL encoding, unlike WindowName.
-                    result.Append(SingleSymbol);
+                    // SingleSymbol is URL encoded, like WindowName.
+                    result.Append(HttpUtility.UrlEncode(SingleSymbol));
                     break;
             }
             // WindowName is compared with "", so a null WindowName would still be encoded and
