@@ -34,10 +34,10 @@ namespace CyleNia.ZenbeLio
         /// The filter string must match the CODE the server echoes for this config, or Result comes
         /// back empty.
         /// </summary>
-        public HistogramRequestFixed(string configStringString, string filterString, SendManager sendManager)
+        public HistogramRequestFixed(string configString, string filterString, SendManager sendManager)
             : base(sendManager)
         {
-            _configString = configStringString;
+            _configString = configString;
             _filterString = filterString;
         }
     }

@@ -241,12 +241,12 @@ namespace CyleNia.ZenbeLio
                         // We already shut down session, so this response is pointless.
                         return;
                     }
-                    XmlNode body1 = XmlHelper.Get(body);
-                    if (null == body1)
+                    XmlNode message = XmlHelper.Get(body);
+                    if (null == message)
                     {
                         return;
                     }
-                    XmlNode status = XmlHelper.Node(XmlHelper.Node(body1, 0), "STATUS");
+                    XmlNode status = XmlHelper.Node(XmlHelper.Node(message, 0), "STATUS");
                     // Config is replaced only when SHORT_FORM is present. Later requests then send
                     // the server's form as long_form.
                     string config = XmlHelper.Property(status, "SHORT_FORM", null);

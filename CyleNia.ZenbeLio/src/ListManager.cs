@@ -111,23 +111,23 @@ namespace CyleNia.ZenbeLio {
                         }
                         if (_heldRequests.ToAdd.Count > 0) {
                             requestAsList.Add("add");
-                            string fixed16 = Join(_heldRequests.ToAdd);
+                            string addList = Join(_heldRequests.ToAdd);
                             // The add list is cut at 20000 characters, after the last whole symbol.
                             // The symbols past the cut, and any list request, are held for the
                             // next request, so they stay out of _sentRequests.
                             int max = 20000;
-                            if (fixed16.Length > max) {
-                                fixed16 = fixed16.Substring(0, fixed16.LastIndexOf('\n', max - 1) + 1);
+                            if (addList.Length > max) {
+                                addList = addList.Substring(0, addList.LastIndexOf('\n', max - 1) + 1);
                                 rest = new ListDelta();
                                 rest.ToAdd.UnionWith(_heldRequests.ToAdd);
-                                rest.ToAdd.ExceptWith(fixed16.Split('\n'));
+                                rest.ToAdd.ExceptWith(addList.Split('\n'));
                                 _heldRequests.ToAdd.ExceptWith(rest.ToAdd);
                                 if (_heldRequests.ListRequested) {
                                     rest.RequestFromServer();
                                     _heldRequests.ListRequested = false;
                                 }
                             }
-                            requestAsList.Add(fixed16);
+                            requestAsList.Add(addList);
                         }
                         if (_heldRequests.ToDelete.Count > 0) {
                             requestAsList.Add("delete"); requestAsList.Add(Join(_heldRequests.ToDelete));
@@ -404,15 +404,15 @@ namespace CyleNia.ZenbeLio {
         /// </summary>
         /// <param name="id">The unique identifier of the list.</param>
         public List Find(int id) {
-            ListInternals android;
+            ListInternals listInternals;
             lock (_mutex) {
                 if (_lists.ContainsKey(id)) {
                     return _lists[id];
                 }
-                android = new ListInternals(id, this, _mutex);
-                _lists[id] = android;
+                listInternals = new ListInternals(id, this, _mutex);
+                _lists[id] = listInternals;
             }
-            return android;
+            return listInternals;
         }
         #endregion
 

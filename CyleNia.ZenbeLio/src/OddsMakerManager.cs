@@ -369,17 +369,17 @@ namespace CyleNia.ZenbeLio
 
             public void Stop()
             {
-                bool hwyes;
+                bool shouldStop;
                 lock (_manager._mutex)
                 {
                     // Only a Working request was registered and known to the server. Stopping a
                     // NotStarted request marks it Done without a cancel or an event.
-                    hwyes = (OddsMakerDisposition == OddsMakerDisposition.Working);
+                    shouldStop = (OddsMakerDisposition == OddsMakerDisposition.Working);
                     OddsMakerDisposition = OddsMakerDisposition.Done;
-                    if (hwyes)
+                    if (shouldStop)
                         _manager._windows.Remove(_id);
                 }
-                if(hwyes)
+                if(shouldStop)
                 {
                     // Sent outside the lock, using a local copy in case the connection is swapped
                     // concurrently.
@@ -432,7 +432,7 @@ namespace CyleNia.ZenbeLio
                             if (null != temp)
                                 try
                                 {
-                                    string text = (string)message.InnerXml;
+                                    string text = message.InnerXml;
                                     // Wraps the server's fragment in an RTF header so it can be
                                     // shown directly in a rich-text control.
                                     text = @"{\rtf\ansi" + text + "}";

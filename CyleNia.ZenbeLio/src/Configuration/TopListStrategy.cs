@@ -41,7 +41,7 @@ namespace CyleNia.ZenbeLio.Configuration {
             // HISTORY 0 is passed to FromTimeT; History becomes true only if FromTimeT returns a
             // value.
             DateTime? HISTORY = ServerFormats.FromTimeT(
-                (long)XmlHelper.Property(CONFIG, "HISTORY", 0));
+                XmlHelper.Property(CONFIG, "HISTORY", 0));
             MaxRecords = XmlHelper.Property(CONFIG, "COUNT", 100);
             History = HISTORY != null;
             if (History) {
@@ -65,7 +65,7 @@ namespace CyleNia.ZenbeLio.Configuration {
             } else if (OutsideMarketHours) {
                 result.Append("&omh=1");
             }
-            result.Append("&count=" + ServerFormats.ToString((double)MaxRecords));
+            result.Append("&count=" + ServerFormats.ToString(MaxRecords));
             base.MakeConfigString(result);
         }
     }
