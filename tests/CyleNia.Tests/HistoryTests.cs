@@ -47,7 +47,7 @@ namespace CyleNia.Tests
                 Recorder recorder = new Recorder(history);
                 Assert.True(history.CanStart());
                 history.Start();
-                Session.WaitFor(() => HistoryDisposition.MoreAvailable == history.HistoryDisposition);
+                Session.WaitFor(() => recorder.States.Contains(HistoryDisposition.MoreAvailable));
                 Assert.Equal(new[] { "1014", "1012", "1011", "1010", "1009", "1007" }, recorder.Rows.Select(r => (string)r.Data["ID"]));
                 Assert.Equal("IBM", recorder.Rows.First().Data["COL0"]);
                 Assert.Equal("Highs and lows", history.WindowName);
@@ -56,7 +56,7 @@ namespace CyleNia.Tests
 
                 Assert.True(history.CanStart());
                 history.Start();
-                Session.WaitFor(() => HistoryDisposition.Done == history.HistoryDisposition);
+                Session.WaitFor(() => recorder.States.Contains(HistoryDisposition.Done));
                 Assert.Equal(10, recorder.Rows.Count);
                 Assert.Equal("1001", recorder.Rows.Last().Data["ID"]);
                 Assert.False(history.CanStart());

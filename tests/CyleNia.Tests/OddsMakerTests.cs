@@ -58,7 +58,7 @@ namespace CyleNia.Tests
                 Assert.True(oddsMaker.CanStart());
                 oddsMaker.Start();
                 Assert.False(oddsMaker.CanStart());
-                Session.WaitFor(() => OddsMakerDisposition.Done == oddsMaker.OddsMakerDisposition);
+                Session.WaitFor(() => recorder.Events.Contains("status Done"));
                 string[] events = recorder.Events.ToArray();
                 Assert.Equal("status Working", events.First());
                 Assert.Equal("status Done", events.Last());
